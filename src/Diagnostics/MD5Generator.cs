@@ -1,0 +1,31 @@
+using System;
+using Windows.Security.Cryptography;
+using Windows.Security.Cryptography.Core;
+using Windows.Storage.Streams;
+
+namespace Calvevel.Diagnostics
+{
+	class MD5Generator
+	{
+		public static string ComputeMD5(string str)
+		{
+			string stringMd5 = str;
+			try
+			{
+				var alg = HashAlgorithmProvider.OpenAlgorithm("MD5");
+				IBuffer buff = CryptographicBuffer.ConvertStringToBinary(str, BinaryStringEncoding.Utf8);
+
+				var hashedData = alg.HashData(buff);
+				var hashedString = CryptographicBuffer.EncodeToHexString(hashedData);
+
+				stringMd5 = hashedString;
+
+			}
+			catch (Exception)
+			{
+			}
+
+			return stringMd5;
+		}
+	}
+}
