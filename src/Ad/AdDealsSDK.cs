@@ -7,7 +7,6 @@ using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Controls.Primitives;
 using Calvevel.Diagnostics;
 using System.Threading;
-using AdDealsUniversalSDKW81.Models;
 using Windows.UI.Xaml.Media;
 
 namespace Calvevel.Ad
@@ -209,6 +208,14 @@ namespace Calvevel.Ad
             this.createPopup();
             _InitSemaphore.Release();
 
+        }
+
+        /// <summary>
+        /// The app's root panel; null while the window's content is not a Panel.
+        /// </summary>
+        private static Panel getRoot()
+        {
+            return Window.Current?.Content as Panel;
         }
 
         private static async Task init(String appID, String appKey, Ad_Client adClient, Panel root)

@@ -59,6 +59,18 @@ namespace Calvevel.Ad {
 			// Null marks a request still waiting for its outcome.
 			_HasAd = null;
 		}
+		void destroyBanner () {
+			if (_Banner == null) {
+				return;
+			}
+			_Banner.Loaded -= _Banner_Loaded;
+			_Banner.AdLoaded -= _Banner_AdLoaded;
+			_Banner.AdLoadingError -= _Banner_AdLoadingError;
+			_Banner.AdClick -= _Banner_AdClick;
+			_Banner.NoAd -= _Banner_NoAd;
+			UI.Children.Remove (_Banner);
+			_Banner = null;
+		}
 
 
 		void releaseSemaphore (bool hasAd) {

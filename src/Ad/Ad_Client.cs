@@ -7,7 +7,6 @@ using Windows.Networking.Connectivity;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Newtonsoft.Json;
-using Windows.UI.Popups;
 using Windows.UI.Core;
 using Windows.UI;
 using Calvevel.Diagnostics;
@@ -120,6 +119,11 @@ namespace Calvevel.Ad
         /// </summary>
         private static int _CurServerIndex = 0;
 
+        /// <summary>
+        /// The optimizer servers that init tries in order; a new list starts from its first entry.
+        /// </summary>
+        public static string[] Servers { get { return _Servers; } set { _Servers = value; _CurServerIndex = 0; } }
+
         private static string Server { get { return _Servers[_CurServerIndex]; } }
 
         private string OptimizerServerPath { get { return (Server + "/sdk/"); } }
@@ -191,6 +195,8 @@ namespace Calvevel.Ad
             AppName = name;
 
             _BanerRotationTimer.Tick += _BanerRotationTimer_Tick;
+            _SkipAdsButton = new Button();
+            _SkipAdsButton.Click += _SkipAdsButton_Click;
 
             if (Window.Current != null)
             {

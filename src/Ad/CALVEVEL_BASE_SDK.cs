@@ -4,13 +4,8 @@ using Windows.UI.Core;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Media;
 using Windows.UI.Xaml.Controls;
-using Windows.UI.Xaml.Shapes;
-using Windows.UI.Xaml.Input;
-using Windows.UI.Xaml.Media.Imaging;
 using Windows.UI.Xaml.Media.Animation;
 using System.Threading.Tasks;
-using Windows.Media.Core;
-using Windows.Media.Playback;
 
 namespace Calvevel.Ad {
 	internal class CALVEVEL_BASE_SDK {

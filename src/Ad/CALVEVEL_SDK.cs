@@ -1,20 +1,13 @@
 using System;
 using System.Collections.Generic;
 using Windows.UI.Xaml.Controls;
-using Windows.ApplicationModel;
 using Calvevel.Diagnostics;
 using Windows.Storage;
 using System.Threading.Tasks;
 using Windows.UI.Xaml;
-using Calvevel.Settings;
 using Windows.UI;
-using Calvevel.Helpers;
-using Windows.UI.Xaml.Markup;
-using Windows.Data.Xml.Dom;
 using System.Linq;
 using Windows.System;
-using System.Runtime.InteropServices.WindowsRuntime;
-using Windows.ApplicationModel.Core;
 using Windows.Web.Http;
 
 namespace Calvevel.Ad
@@ -191,6 +184,15 @@ namespace Calvevel.Ad
             }
 
             UI.Children.Add(_Canvas);
+        }
+
+        /// <summary>
+        /// The handlers stay on the shared WebView, as useView's comment says.
+        /// </summary>
+        private void releaseView()
+        {
+            _Canvas.Children.Remove(_Banner);
+            UI.Children.Remove(_Canvas);
         }
 
         private void m_banner_LoadCompleted(object sender, Windows.UI.Xaml.Navigation.NavigationEventArgs e)

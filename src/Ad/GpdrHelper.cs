@@ -1,9 +1,6 @@
 using System;
 using Newtonsoft.Json;
-using Windows.ApplicationModel;
-using Windows.Data.Json;
 using Windows.Foundation;
-using Windows.Foundation.Metadata;
 using Windows.Storage;
 using Windows.Storage.Streams;
 using Windows.UI.Xaml.Controls;
@@ -19,6 +16,11 @@ namespace Calvevel.Ad
         /// </summary>
         public static string CONSENT_ACCEPTED_STRING = "BORfnl3ORfnl3ABABBENBW-AAAAfDAAA";
         public static string CONSENT_DENIED_STRING = "BORfnl3ORfnl3ABABBENBW-AAAAfCAAA";
+
+        /// <summary>
+        /// The consent page, whose script notifies JSON with both strings.
+        /// </summary>
+        public static string CONSENT_PAGE_URL = "https://puzzles.example/tags/c5fmq4rtev6lp329";
 
         /// <summary>
         /// Set before the request is made, so the page is fetched at most once per run even if it
@@ -55,7 +57,7 @@ namespace Calvevel.Ad
                     wv = null;
                 };
 
-            wv.Navigate(new Uri("https://puzzles.example/tags/c5fmq4rtev6lp329"));
+            wv.Navigate(new Uri(CONSENT_PAGE_URL));
         }
     }
 }

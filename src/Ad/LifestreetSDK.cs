@@ -214,13 +214,12 @@ namespace Calvevel.Ad
             }
             else if (value == "hide")
             {
-                // A hide with no granted reward counts as a cancel; the ad end is reported in both
-                // cases.
+                // A hide with no granted reward counts as a cancel; hideInterstitial then reports the
+                // ad end once, for the displayed popup.
                 if (!_IsActionHandled)
                 {
                     onPopupCancel(null);
                 }
-                onPopupAdEnd(null);
                 hideInterstitial();
             }
             else if (value == "nobid")

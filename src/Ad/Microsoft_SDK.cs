@@ -185,6 +185,19 @@ namespace Calvevel.Ad
 
         }
 
+        private void destroyBanner()
+        {
+            if (null == _AdControl)
+            {
+                return;
+            }
+            _AdControl.AdRefreshed -= adctrl_AdRefreshed;
+            _AdControl.ErrorOccurred -= adctrl_ErrorOccurred;
+            // UI holds the rotation canvas that holds the control.
+            UI.Children.Remove(_AdControl.Parent as UIElement);
+            _AdControl = null;
+        }
+
 
         void adctrl_ErrorOccurred(object sender, Microsoft.Advertising.WinRT.UI.AdErrorEventArgs e)
         {
@@ -311,7 +324,23 @@ namespace Calvevel.Ad
             requestAd();
         }
 
+        private void destroyInterstitial()
+        {
+            if (null == _InterstitialAd)
+            {
+                return;
+            }
+            _InterstitialAd.AdReady -= ivad_AdReady;
+            _InterstitialAd.Cancelled -= ivad_Cancelled;
+            _InterstitialAd.Completed -= ivad_Completed;
+            _InterstitialAd.ErrorOccurred -= ivad_ErrorOccurred;
+            _InterstitialAd = null;
+        }
 
+        void _refreshtimer_Tick(object sender, object e)
+        {
+            requestAd();
+        }
 
         void ivad_ErrorOccurred(object sender, AdErrorEventArgs e)
         {

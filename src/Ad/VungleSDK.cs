@@ -101,6 +101,17 @@ namespace Calvevel.Ad
 
         #region private
 
+        private void removeVungle()
+        {
+            if (sdkVungleInstance == null)
+                return;
+
+            sdkVungleInstance.OnAdStart -= SdkVungleInstance_OnAdStart;
+            sdkVungleInstance.OnAdEnd -= SdkVungleInstance_OnAdEnd;
+            sdkVungleInstance.OnAdPlayableChanged -= SdkVungleInstance_OnAdPlayableChanged;
+            sdkVungleInstance.OnInitCompleted -= SdkVungleInstance_OnInitCompleted;
+        }
+
         private void createVungle()
         {
             try

@@ -7,9 +7,7 @@ using Windows.Foundation;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Controls.Primitives;
-using Windows.UI.Xaml.Input;
 using Windows.UI.Xaml.Navigation;
-using Windows.Foundation.Collections;
 using Windows.System;
 using Windows.Web.Http;
 
@@ -181,6 +179,18 @@ namespace Calvevel.Ad
 			}
 		}
 
+		/// <summary>
+		/// Leaves the parent panel, lets the skip button go (which unhooks it from the title row) and
+		/// stops the view; the popup is not used again.
+		/// </summary>
+		public void Dispose()
+		{
+			CurrentState = State.Disposed;
+			(Parent as Panel)?.Children.Remove(this);
+			SkipButton = null;
+			_View.Stop();
+		}
+
 		public void Show()
 		{
 			// Showing is allowed while still loading, so the animation can run before the page
@@ -277,7 +287,7 @@ namespace Calvevel.Ad
 		/// <summary>
 		/// Async void, so failures are only logged, never seen by the caller.
 		/// </summary>
-		public async void InvokeScriptAcync(string scriptName, IEnumerable<string> arguments)
+		public async void InvokeScriptAcync(string scriptName, IEnumerable<string> arguments = null)
 		{
 			try
 			{

@@ -1,41 +1,57 @@
-using Windows.Foundation;
-using Windows.Graphics.Display;
-using Windows.System.Display;
-using Windows.UI.Popups;
-using Windows.UI.ViewManagement;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
-using Windows.UI.Xaml.Media;
-using Windows.UI.Xaml.Media.Animation;
-using Windows.UI.Xaml.Media.Imaging;
-using Windows.UI.Xaml.Navigation;
 
 namespace Calvevel.Ad
 {
+    /// <summary>
+    /// What the XAML compiler generates from WebViewPopup.xaml: the named elements, and
+    /// InitializeComponent, which builds that tree and hooks its event handlers.
+    /// </summary>
     public sealed partial class WebViewPopup : UserControl
     {
-        public Button SkipButton { get; set; }
-        public bool HasTitle { get; set; }
-        public Size WebViewSize { get; set; }
+        private Grid _Root;
+        private Border _Border;
+        private StackPanel _Panel;
+        private WebView _View;
+        private Grid _Title;
+        private ImageButton _OpenExternalBtn;
+        private ImageButton _CloseBtn;
 
-        /// <summary>
-        /// Lists the popup's lifecycle stages, from Empty through Loading, Loaded and Dislayed to
-        /// Disposed.
-        /// </summary>
-        public enum State
+        private void InitializeComponent()
         {
-            Empty,
-            Loading,
-            Loaded,
-            Dislayed,
-            Disposed
-        };
+            _View = new WebView() { Width = 640, Height = 480 };
+            _View.NavigationStarting += _View_NavigationStarting;
+            _View.NavigationCompleted += _View_NavigationCompleted;
+            _View.ScriptNotify += _View_ScriptNotify;
 
-        /// <summary>
-        /// Getter-only, so it can only be assigned in a constructor; the shown code never assigns
-        /// it, so it stays Empty.
-        /// </summary>
-        public State CurrentState { get; }
-       
+            _OpenExternalBtn = new ImageButton();
+            Grid.SetColumn(_OpenExternalBtn, 0);
+            _OpenExternalBtn.Click += _OpenExternalBtn_Click;
+            _CloseBtn = new ImageButton();
+            Grid.SetColumn(_CloseBtn, 3);
+            _CloseBtn.Click += _CloseBtn_Click;
+
+            _Title = new Grid();
+            _Title.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
+            _Title.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(1, GridUnitType.Star) });
+            _Title.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
+            _Title.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
+            _Title.Children.Add(_OpenExternalBtn);
+            _Title.Children.Add(_CloseBtn);
+
+            _Panel = new StackPanel() { Width = 640 };
+            _Panel.Children.Add(_View);
+            _Panel.Children.Add(_Title);
+
+            _Border = new Border()
+            {
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center,
+                Child = _Panel
+            };
+            _Root = new Grid();
+            _Root.Children.Add(_Border);
+            Content = _Root;
+        }
     }
 }

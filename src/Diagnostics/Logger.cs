@@ -28,9 +28,6 @@ namespace Calvevel.Diagnostics
         }
     }
 
-    [Flags]
-    public enum EventGroup { Game = 1, Ad = 2 }
-
     public sealed class Logger
     {
         /// <summary>
@@ -277,8 +274,8 @@ namespace Calvevel.Diagnostics
             await serialize();
             sendEvents();
         }
-        private const string GELF_URL = @"https://graylog.example:12202/gelf";
-        private const string INGA_URL_TEMPLATE = @"https://inga-api.example/collect/{0}";
+        public static string GELF_URL { get; set; } = @"https://graylog.example:12202/gelf";
+        public static string INGA_URL_TEMPLATE { get; set; } = @"https://inga-api.example/collect/{0}";
 
         DateTime _StartTime;
         readonly LinkedList<LogEntry> _Log = new LinkedList<LogEntry>();
