@@ -1,6 +1,8 @@
 // Stand-in for the UWP app model: one UI thread that Application.Start runs until
 // Application.Current.Exit(), the app's one Window, CoreDispatcher and DispatcherTimer. Every event of
 // the stand-ins is posted to that thread, so it runs after the call that caused it has returned.
+// Events and timers end with their app; an await's continuation left at Exit runs when an app is
+// started again, so what the library holds across an await is let go.
 using System;
 using System.Collections.Generic;
 using System.Runtime.ExceptionServices;
@@ -15,8 +17,8 @@ namespace Windows.UI.Xaml
     {
         public static Application Current { get; private set; }
 
-        readonly object _Lock = new object();
-        readonly Queue<Action> _Queue = new Queue<Action>();
+        static readonly object _Lock = new object();
+        static readonly Queue<(Application Owner, Action Work)> _Queue = new Queue<(Application, Action)>();
         bool _Exited;
         Exception _Crash;
 
@@ -30,7 +32,7 @@ namespace Windows.UI.Xaml
             var previous = SynchronizationContext.Current;
             Current = app;
             Window.Current = new Window(app);
-            SynchronizationContext.SetSynchronizationContext(new UIContext(app));
+            SynchronizationContext.SetSynchronizationContext(new UIContext());
             try
             {
                 app.Post(callback);
@@ -55,7 +57,7 @@ namespace Windows.UI.Xaml
             lock (_Lock)
             {
                 if (_Exited) return false;
-                _Queue.Enqueue(work);
+                _Queue.Enqueue((this, work));
                 Monitor.PulseAll(_Lock);
                 return true;
             }
@@ -74,23 +76,30 @@ namespace Windows.UI.Xaml
         {
             while (true)
             {
-                Action work;
+                (Application Owner, Action Work) item;
                 lock (_Lock)
                 {
                     while (!_Exited && _Queue.Count == 0) Monitor.Wait(_Lock);
                     if (_Exited) return;
-                    work = _Queue.Dequeue();
+                    item = _Queue.Dequeue();
                 }
-                try { work(); }
+                if (item.Owner != null && item.Owner._Exited) continue;
+                try { item.Work(); }
                 catch (Exception e) { _Crash = e; Exit(); }
             }
         }
 
+        /// <summary>Await continuations have no owner: they run on whichever app's UI thread runs next.</summary>
         sealed class UIContext : SynchronizationContext
         {
-            readonly Application _App;
-            public UIContext(Application app) { _App = app; }
-            public override void Post(SendOrPostCallback d, object state) => _App.Post(() => d(state));
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                lock (_Lock)
+                {
+                    _Queue.Enqueue((null, () => d(state)));
+                    Monitor.PulseAll(_Lock);
+                }
+            }
             public override SynchronizationContext CreateCopy() => this;
         }
     }

@@ -1,0 +1,28 @@
+using System;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Calvevel.Tests
+{
+    public class RewardedTests
+    {
+        [Fact]
+        public void AVideoPassesOverANetworkWithNoneAndHoldsThePopupLockUntilItEnds()
+        {
+            Host.Run(async () =>
+            {
+                // Microsoft, first, has no ids and so no video; IronSource follows.
+                var (client, _, events) = await Host.Init("rewarded");
+                await Host.Until(() => client.IsVideoReady().AsTask());
+                Assert.True(await client.ShowRewardedVideo());
+                Assert.False(await client.IsVideoReady());
+                Assert.False(await client.ShowRewardedVideo());
+                await Host.Until(() => events.Contains("VideoRewardedEnd IronSource"));
+                await Host.Until(() => client.IsVideoReady().AsTask());
+                Assert.Equal(new[] { "AdvertizerListUpdated", "VideoRewardedStart IronSource", "VideoRewardedGranted IronSource", "VideoRewardedEnd IronSource" }, events);
+                Assert.Contains("ad_failed rewarded Microsoft", Host.AdEvents);
+                Assert.Contains("ad_complete rewarded IronSource", Host.AdEvents);
+            });
+        }
+    }
+}
