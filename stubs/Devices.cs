@@ -82,7 +82,7 @@ namespace Windows.System.UserProfile
 
 namespace Windows.Devices.Geolocation
 {
-    public enum PositionStatus { Ready, Initializing, NoData, Disabled, NotInitialized, NotAvailable }
+    public enum PositionStatus { Ready, NotAvailable }
 
     public sealed class Geocoordinate { }
 

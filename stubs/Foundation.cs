@@ -66,9 +66,9 @@ namespace Windows.UI
 
 namespace Windows.UI.Core
 {
-    public enum CoreDispatcherPriority { Idle = -2, Low = -1, Normal = 0, High = 1 }
+    public enum CoreDispatcherPriority { Normal = 0, High = 1 }
 
-    public enum CoreWindowActivationState { CodeActivated, Deactivated, PointerActivated }
+    public enum CoreWindowActivationState { CodeActivated, Deactivated }
 
     public delegate void DispatchedHandler();
 

@@ -71,7 +71,7 @@ namespace Windows.UI.Xaml.Controls
     public sealed class WebView : FrameworkElement
     {
         /// <summary>What the stand-in sends as its User-Agent and gives scripts as navigator.userAgent.</summary>
-        public const string UserAgent = "Mozilla/5.0 (Windows NT 10.0; Win64; x64) WebViewStandIn/1.0";
+        const string UserAgent = "Mozilla/5.0 (Windows NT 10.0; Win64; x64) WebViewStandIn/1.0";
 
         static readonly global::System.Net.Http.HttpClient Http = new global::System.Net.Http.HttpClient(new global::System.Net.Http.HttpClientHandler
         {

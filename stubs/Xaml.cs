@@ -292,7 +292,7 @@ namespace Windows.UI.Xaml.Media
 
 namespace Windows.UI.Xaml.Media.Animation
 {
-    public enum EasingMode { EaseOut, EaseIn, EaseInOut }
+    public enum EasingMode { EaseOut }
 
     public class EasingFunctionBase : DependencyObject
     {
