@@ -124,16 +124,12 @@ namespace Windows.Storage
 
 namespace Windows.Storage.Streams
 {
-    public interface IBuffer
-    {
-        uint Length { get; }
-    }
+    public interface IBuffer { }
 
     internal sealed class Buffer : IBuffer
     {
         internal Buffer(byte[] bytes) { Bytes = bytes; }
         internal byte[] Bytes { get; }
-        public uint Length => (uint)Bytes.Length;
     }
 
     public interface IRandomAccessStream : IDisposable { }

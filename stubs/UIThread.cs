@@ -126,7 +126,6 @@ namespace Windows.UI.Xaml
         Timer _Timer;
 
         public TimeSpan Interval { get; set; }
-        public bool IsEnabled => _Timer != null;
         public event EventHandler<object> Tick;
 
         /// <summary>Ticks on the UI thread of the app that started the timer, until Stop or that app's exit.</summary>

@@ -19,11 +19,10 @@ namespace Windows.UI.Xaml
 
     public sealed class DependencyPropertyChangedEventArgs
     {
-        internal DependencyPropertyChangedEventArgs(DependencyProperty property, object oldValue, object newValue)
+        internal DependencyPropertyChangedEventArgs(object oldValue, object newValue)
         {
-            Property = property; OldValue = oldValue; NewValue = newValue;
+            OldValue = oldValue; NewValue = newValue;
         }
-        public DependencyProperty Property { get; }
         public object OldValue { get; }
         public object NewValue { get; }
     }
@@ -63,7 +62,7 @@ namespace Windows.UI.Xaml
             var old = GetValue(dp);
             _Values[dp] = value;
             if (!Equals(old, value))
-                dp.Metadata.PropertyChangedCallback?.Invoke(this, new DependencyPropertyChangedEventArgs(dp, old, value));
+                dp.Metadata.PropertyChangedCallback?.Invoke(this, new DependencyPropertyChangedEventArgs(old, value));
         }
     }
 
@@ -142,8 +141,6 @@ namespace Windows.UI.Xaml.Controls
         readonly Panel _Owner;
         internal UIElementCollection(Panel owner) { _Owner = owner; }
 
-        public int Count => _Items.Count;
-        public UIElement this[int index] => _Items[index];
         public bool Contains(UIElement element) => _Items.Contains(element);
 
         /// <summary>Raises the element's Loaded on the UI thread.</summary>
@@ -212,16 +209,6 @@ namespace Windows.UI.Xaml.Controls
         protected object DefaultStyleKey { get; set; }
     }
 
-    public class ContentControl : Control
-    {
-        object _Content;
-        public object Content
-        {
-            get => _Content;
-            set { (value as UIElement)?.SetParent(this); (_Content as UIElement)?.SetParent(null); _Content = value; }
-        }
-    }
-
     public class UserControl : Control
     {
         UIElement _Content;
@@ -232,7 +219,7 @@ namespace Windows.UI.Xaml.Controls
         }
     }
 
-    public class Button : ContentControl
+    public class Button : Control
     {
         public event RoutedEventHandler Click;
         internal void RaiseClick() => Click?.Invoke(this, new RoutedEventArgs());

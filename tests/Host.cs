@@ -46,7 +46,6 @@ namespace Calvevel.Tests
         public static void Run(Func<Task> test)
         {
             ExceptionDispatchInfo failure = null;
-            lock (AdEvents) AdEvents.Clear();
             using var deadline = new Timer(_ =>
             {
                 failure ??= ExceptionDispatchInfo.Capture(new TimeoutException("The test did not finish."));
@@ -54,7 +53,13 @@ namespace Calvevel.Tests
             }, null, 30000, Timeout.Infinite);
             Application.Start(async () =>
             {
-                try { await test(); }
+                // What an earlier test left to finish has run by now; a test lets its own finish.
+                lock (AdEvents) AdEvents.Clear();
+                try
+                {
+                    await test();
+                    await Task.Delay(200);
+                }
                 catch (Exception e) { failure ??= ExceptionDispatchInfo.Capture(e); }
                 Application.Current.Exit();
             });

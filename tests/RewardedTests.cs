@@ -24,5 +24,20 @@ namespace Calvevel.Tests
                 Assert.Contains("ad_complete rewarded IronSource", Host.AdEvents);
             });
         }
+
+        [Fact]
+        public void AVideoClosedBeforeItsEndIsACancelWithNoGrant()
+        {
+            Host.Run(async () =>
+            {
+                var (client, _, events) = await Host.Init("closedearly");
+                await Host.Until(() => client.IsVideoReady().AsTask());
+                Assert.True(await client.ShowRewardedVideo());
+                await Host.Until(() => events.Contains("VideoRewardedEnd IronSource"));
+                Assert.Equal(new[] { "AdvertizerListUpdated", "VideoRewardedStart IronSource", "VideoRewardedEnd IronSource" }, events);
+                await Host.Until(() => Host.Logged("ad_reward_skipped rewarded IronSource"));
+                Assert.DoesNotContain("ad_complete rewarded IronSource", Host.AdEvents);
+            });
+        }
     }
 }
