@@ -55,6 +55,10 @@ Application.Start(async () =>
     client.VideoRewardedStart += (s, network) => Console.WriteLine("VideoRewardedStart: " + network);
     client.VideoRewardedGranted += (s, network) => Console.WriteLine("VideoRewardedGranted: " + network);
     client.VideoRewardedEnd += (s, network) => { Console.WriteLine("VideoRewardedEnd: " + network); ended.Add(network); };
+    Logger.Instance.onEvent += (s, e) =>
+    {
+        if (e.event_type == "ad_failed") Console.WriteLine("No ad from " + e.customParameters["network"] + " (" + e.customParameters["ad_type"] + ")");
+    };
 
     await client.InitAsync();
     var config = JsonDocument.Parse(File.ReadAllText(Path.Combine(www, "sdk", "example.json"))).RootElement;
