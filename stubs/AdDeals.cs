@@ -18,7 +18,6 @@ namespace AdDealsUniversalSDKW81
         public enum AdKind { Interstitial, RewardedVideo }
 
         internal static bool Inited { get; private set; }
-        internal static PrivacyPolicyConsent Consent { get; private set; }
 
         public static async Task<bool> InitSDK(Panel root, string appID, string appKey)
         {
@@ -27,7 +26,8 @@ namespace AdDealsUniversalSDKW81
             return Inited;
         }
 
-        public static void SetConsent(PrivacyPolicyConsent consent) => Consent = consent;
+        /// <summary>Takes the user's consent; the stand-in's ads don't depend on it.</summary>
+        public static void SetConsent(PrivacyPolicyConsent consent) { }
 
         public static async Task<AdDealsPopupAd> GetPopupAd(Panel parent, AdKind kind)
         {

@@ -94,11 +94,10 @@ namespace VungleSDK
         public event EventHandler<AdEventArgs> OnAdStart;
         public event EventHandler<AdEndEventArgs> OnAdEnd;
 
-        internal VungleConsentStatus ConsentStatus { get; private set; }
-
         public string GetConsentMessageVersion() => "1";
 
-        public void UpdateConsentStatus(VungleConsentStatus consentStatus, string consentMessageVersion) => ConsentStatus = consentStatus;
+        /// <summary>Takes the user's consent; the stand-in's ads don't depend on it.</summary>
+        public void UpdateConsentStatus(VungleConsentStatus consentStatus, string consentMessageVersion) { }
 
         public bool IsAdPlayable(string placement) => _Playable.Contains(placement);
 
