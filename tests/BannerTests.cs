@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Calvevel.Diagnostics;
@@ -61,6 +62,34 @@ namespace Calvevel.Tests
                 view.Navigate(new Uri(Host.Server.Url + "/landing.html"));
                 await Host.Until(() => Host.Logged("ad_click banner Calvevel"));
                 Assert.DoesNotContain(Host.Server.Requests, r => r.Path == "/landing.html");
+            });
+        }
+
+        [Fact]
+        public void AClickOnTheWebBannerShownASecondTimeByRotationIsOneClick()
+        {
+            Host.Run(async () =>
+            {
+                // Rotation, every second: Microsoft, Calvevel, Microsoft, Calvevel.
+                var (client, banners, events) = await Host.Init("banners");
+                client.ShowBanners(banners);
+                await Host.Until(() => events.Count(e => e == "BannerAd Calvevel") == 2);
+                var view = Host.Descendants(banners).OfType<WebView>().Single();
+                client.StopBanners(); // ends the rotation; the shown banner keeps its handlers
+                await Host.Until(() => view.Opacity == 1);
+
+                var stdout = Console.Out;
+                var launched = new StringWriter();
+                Console.SetOut(launched);
+                try
+                {
+                    view.Navigate(new Uri(Host.Server.Url + "/landing.html"));
+                    await Host.Until(() => Host.Logged("ad_click banner Calvevel"));
+                    await Task.Delay(300); // Logger raises each event after an await: let any second click in
+                }
+                finally { Console.SetOut(stdout); }
+                Assert.Single(Host.AdEvents, "ad_click banner Calvevel");
+                Assert.Equal("Launcher: " + Host.Server.Url + "/landing.html", launched.ToString().Trim());
             });
         }
     }

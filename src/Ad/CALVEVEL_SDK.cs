@@ -169,9 +169,9 @@ namespace Calvevel.Ad
             _Banner.VerticalAlignment = Windows.UI.Xaml.VerticalAlignment.Top;
             _Banner.Margin = new Thickness(0);
 
-            // These handlers are added on every ShowBanner and never removed, so repeated shows
-            // add further handlers to the shared WebView. The Contains checks in the handlers make
-            // instances whose canvas no longer holds the banner ignore its events.
+            // These handlers are added on every ShowBanner and removed by releaseView, so each
+            // instance has at most one set on the shared WebView. The Contains checks in the handlers
+            // make instances whose canvas no longer holds the banner ignore its events.
             _Banner.NavigationStarting += m_banner_NavigationStarting;
             _Banner.NavigationCompleted += m_banner_NavigationCompleted;
             _Banner.ScriptNotify += m_banner_ScriptNotify;
@@ -187,10 +187,14 @@ namespace Calvevel.Ad
         }
 
         /// <summary>
-        /// The handlers stay on the shared WebView, as useView's comment says.
+        /// Removes this instance's handlers from the shared WebView, as useView's comment says.
         /// </summary>
         private void releaseView()
         {
+            _Banner.NavigationStarting -= m_banner_NavigationStarting;
+            _Banner.NavigationCompleted -= m_banner_NavigationCompleted;
+            _Banner.ScriptNotify -= m_banner_ScriptNotify;
+            _Banner.LoadCompleted -= m_banner_LoadCompleted;
             _Canvas.Children.Remove(_Banner);
             UI.Children.Remove(_Canvas);
         }
