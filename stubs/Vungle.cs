@@ -38,7 +38,9 @@ namespace VungleSDK
 
     public sealed class AdEndEventArgs : AdEventArgs
     {
-        internal AdEndEventArgs(string placement) : base(placement) { }
+        internal AdEndEventArgs(string placement, bool isCompletedView) : base(placement) { IsCompletedView = isCompletedView; }
+        /// <summary>Whether the ad was watched to its end.</summary>
+        public bool IsCompletedView { get; }
     }
 
     public sealed class AdPlayableEventArgs : EventArgs
@@ -117,7 +119,7 @@ namespace VungleSDK
             if (!_Playable.Remove(placement)) return Task.FromResult(false);
             var started = new TaskCompletionSource<bool>();
             Application.PostToUI(() => { OnAdStart?.Invoke(this, new AdEventArgs(placement)); started.SetResult(true); }, AdNetwork.AnswerDelay);
-            Application.PostToUI(() => OnAdEnd?.Invoke(this, new AdEndEventArgs(placement)), AdNetwork.AnswerDelay + AdNetwork.PlayTime);
+            Application.PostToUI(() => OnAdEnd?.Invoke(this, new AdEndEventArgs(placement, true)), AdNetwork.AnswerDelay + AdNetwork.PlayTime);
             return started.Task;
         }
     }

@@ -50,6 +50,11 @@ namespace Calvevel.Tests
                 var (broken, _, brokenEvents) = await Host.Init("broken");
                 Assert.Empty(brokenEvents);
                 Assert.Throws<NullReferenceException>(() => broken.RefreshRate);
+
+                // A reply whose extra is null fails too, and a later init of that client still runs.
+                var (noExtra, _, noExtraEvents) = await Host.Init("noextra");
+                await noExtra.InitAsync();
+                Assert.Empty(noExtraEvents);
             });
         }
     }

@@ -1,6 +1,9 @@
 using System;
+using System.Reflection;
 using System.Threading.Tasks;
+using Calvevel.Ad;
 using Windows.UI.Xaml.Automation.Peers;
+using Windows.UI.Xaml.Controls;
 using Xunit;
 
 namespace Calvevel.Tests
@@ -20,6 +23,18 @@ namespace Calvevel.Tests
                 await Task.Delay(300);
                 Assert.True(await client.ShowInterstitial());
                 Assert.Equal(new[] { "AdvertizerListUpdated", "InterstitialStart Calvevel", "InterstitialEnd Calvevel", "InterstitialStart Calvevel" }, events);
+            });
+        }
+
+        [Fact]
+        public void ThePopupsOpenExternalButtonOpensNothingBeforeAPageIsLoaded()
+        {
+            Host.Run(async () =>
+            {
+                var popup = new WebViewPopup();
+                var openExternal = (Button)typeof(WebViewPopup).GetField("_OpenExternalBtn", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(popup);
+                new ButtonAutomationPeer(openExternal).Invoke();
+                await Task.Delay(100);
             });
         }
 

@@ -82,6 +82,13 @@ namespace Calvevel.Tests
                 Assert.DoesNotContain(line, Logger.GetAllLog());
                 var file = Directory.GetFiles(Folder, "log_ad_*.txt").OrderBy(File.GetLastWriteTimeUtc).Last();
                 Assert.Contains(line, File.ReadAllText(file));
+
+                // A later save of the same session adds to the file after what the first one wrote.
+                var later = "later " + Guid.NewGuid();
+                Logger.Log(later);
+                await Logger.WriteLogToFile();
+                var text = File.ReadAllText(file);
+                Assert.InRange(text.IndexOf(line), 0, text.IndexOf(later));
             });
         }
     }

@@ -55,6 +55,9 @@ namespace Calvevel.Ad
 
         public override void Dispose()
         {
+            // A pending reinit would bring the disposed instance back to life.
+            this._reInitTimer?.Stop();
+            this._reInitTimer = null;
             this.deletePopup();
         }
 

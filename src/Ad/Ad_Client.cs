@@ -345,24 +345,32 @@ namespace Calvevel.Ad
                 Logger.Log("_BusySemaphoreBanners::waited ok" + _BusySemaphoreBanners.CurrentCount);
                 await _BusySemaphore.WaitAsync();
                 Logger.Log("_BusySemaphore::waited ok" + _BusySemaphore.CurrentCount);
-                var resp = _OptimizerResponse;
-                // Cleared so the same response is never applied twice.
-                _OptimizerResponse = null;
-                disposeAll();
-                fillSDKList(_Networks, resp.networks, AdType.Banner);
-                fillSDKList(_Inetworks, resp.inetworks, AdType.Interstitial);
-                // refresh_rate is read as seconds.
-                _BanerRotationTimer.Interval = new TimeSpan(0, 0, _Extra.refresh_rate);
-                if (IsEU)
+                try
                 {
-                    GPDRHelper.UpdateGRPRString();
+                    var resp = _OptimizerResponse;
+                    // Cleared so the same response is never applied twice.
+                    _OptimizerResponse = null;
+                    disposeAll();
+                    fillSDKList(_Networks, resp.networks, AdType.Banner);
+                    fillSDKList(_Inetworks, resp.inetworks, AdType.Interstitial);
+                    // refresh_rate is read as seconds.
+                    _BanerRotationTimer.Interval = new TimeSpan(0, 0, _Extra.refresh_rate);
+                    if (IsEU)
+                    {
+                        GPDRHelper.UpdateGRPRString();
+                    }
                 }
-                Logger.Log("_BusySemaphore::release" + _BusySemaphore.CurrentCount);
-                // Releases only when the count is 0, because releasing at the maximum count of 1
-                // would throw.
-                if (_BusySemaphore.CurrentCount == 0) { _BusySemaphore.Release(); }
-                Logger.Log("_BusySemaphoreBanners::release" + _BusySemaphoreBanners.CurrentCount);
-                if (_BusySemaphoreBanners.CurrentCount == 0) { _BusySemaphoreBanners.Release(); }
+                finally
+                {
+                    // Released even when the reply can't be applied, so banners, popups and the
+                    // next init don't wait for good.
+                    Logger.Log("_BusySemaphore::release" + _BusySemaphore.CurrentCount);
+                    // Releases only when the count is 0, because releasing at the maximum count of 1
+                    // would throw.
+                    if (_BusySemaphore.CurrentCount == 0) { _BusySemaphore.Release(); }
+                    Logger.Log("_BusySemaphoreBanners::release" + _BusySemaphoreBanners.CurrentCount);
+                    if (_BusySemaphoreBanners.CurrentCount == 0) { _BusySemaphoreBanners.Release(); }
+                }
             }
         }
 

@@ -113,6 +113,8 @@ namespace Calvevel.Ad
             // Closed rather than a reset state, so IsVideoReady stays false until the reloaded
             // page sends READY again.
             _State = State.Closed;
+            // A reward earned by this campaign ends with it, however it was closed.
+            _IsRewarded = false;
 
             if (_Popup != null)
             {

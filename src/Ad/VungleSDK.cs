@@ -205,8 +205,9 @@ namespace Calvevel.Ad
                 return;
 
             Logger.Log("VungleSDK SdkVungleInstance_OnAdEnd" + e.Placement);
-            // Every finished rewarded video grants the reward, before the end event is raised.
-            if (Mode == AdType.RedardedVideo)
+            // A rewarded video watched to its end grants the reward, before the end event is
+            // raised; one the user closed earlier grants nothing.
+            if (Mode == AdType.RedardedVideo && e.IsCompletedView)
                 onRewardedVideoGranted(null);
             onPopupAdEnd(null);
 

@@ -335,7 +335,9 @@ namespace Calvevel.Ad
 
 		private async void _OpenExternalBtn_Click(object sender, RoutedEventArgs e)
 		{
-			await Launcher.LaunchUriAsync(new Uri(_CurUrl));
+			// No address is open before a load or after a navigation without one.
+			if (_CurUrl != null)
+				await Launcher.LaunchUriAsync(new Uri(_CurUrl));
 		}
 
 

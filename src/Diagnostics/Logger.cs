@@ -128,12 +128,14 @@ namespace Calvevel.Diagnostics
             try
             {
                 string s = "";
-                // The loop can fail if another thread adds an entry while it runs; in that case it
-                // logs the error and returns an empty string.
-                foreach (var item in Instance._Log)
+                // Locked, as every use of the log is, since a timer thread can log while it runs.
+                lock (Instance._Log)
                 {
-                    s += item.Message;
-                    s += "\r\n";
+                    foreach (var item in Instance._Log)
+                    {
+                        s += item.Message;
+                        s += "\r\n";
+                    }
                 }
                 return s;
             }
@@ -155,9 +157,7 @@ namespace Calvevel.Diagnostics
         {
             _StartTime = DateTime.Now;
             _SessionID = Guid.NewGuid().ToString();
-            // The 12-hour "h" and unpadded fields mean runs at 1 pm and 1 am on the same day get
-            // the same file name.
-            _LogFileName = string.Format(@"log_ad_{0}.txt", DateTime.Now.ToString(@"y.M.d.h.m"));
+            _LogFileName = string.Format(@"log_ad_{0}.txt", DateTime.Now.ToString(@"y.M.d.H.m"));
         }
 
         /// <summary>
@@ -249,7 +249,7 @@ namespace Calvevel.Diagnostics
                 // The timestamp prefix is written into the entry itself, so calling log twice on
                 // the same entry would prefix it twice.
                 message.Message = string.Format("{2}[Logger][{0}]: {1}", DateTime.Now.ToString("u"), message.Message, message.IsError ? "[Error]" : "");
-                _Log.AddLast(message);
+                lock (_Log) _Log.AddLast(message);
                 onLog?.Invoke(Instance, message.Message);
             }
             catch
@@ -327,17 +327,26 @@ namespace Calvevel.Diagnostics
                     try
                     {
                         String m = @"";
-                        foreach (var item in this._Log)
+                        int written;
+                        lock (this._Log)
                         {
-                            m += item;
-                            m += "\r\n";
+                            written = this._Log.Count;
+                            foreach (var item in this._Log)
+                            {
+                                m += item;
+                                m += "\r\n";
+                            }
                         }
                         bool finish = await writeStringToFile(m, this._LogFileName, true);
                         if (finish)
                         {
-                            // The in-memory log is cleared only after a successful write, so a
-                            // failed write keeps the lines for the next attempt.
-                            this._Log.Clear();
+                            // Only the written lines leave the log after a successful write, so a
+                            // failed write keeps them for the next attempt and lines logged during
+                            // the write stay for the next save.
+                            lock (this._Log)
+                            {
+                                for (int i = 0; i < written; i++) this._Log.RemoveFirst();
+                            }
                         }
                     }
                     catch (Exception ex)
@@ -371,9 +380,10 @@ namespace Calvevel.Diagnostics
                 Boolean success = false;
                 try
                 {
-                    // OpenIfExists opens at position 0 without truncating, so this overwrites from
-                    // the start of an existing file instead of appending.
+                    // OpenIfExists opens at position 0 without truncating, so the stream is moved to
+                    // the end and the text is appended after what an earlier save wrote.
                     Stream stream = await ApplicationData.Current.LocalFolder.OpenStreamForWriteAsync(fileName, CreationCollisionOption.OpenIfExists);
+                    stream.Seek(0, SeekOrigin.End);
                     streamWriter = new StreamWriter(stream);
                     streamWriter.Write(log);
                     streamWriter.Flush();
