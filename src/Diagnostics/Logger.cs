@@ -108,15 +108,15 @@ namespace Calvevel.Diagnostics
         {
             Instance.log(new LogEntry { Message = string.Format(@"{0}, exception: {1}, stack = {2}", message, ex.Message, ex.StackTrace), IsError = true });
         }
-        public static void LogAdEvent(string eventNаme, IDictionary<string, object> customParameters)
+        public static void LogAdEvent(string eventName, IDictionary<string, object> customParameters)
         {
-            IngaEvent ingaEvent = new IngaEvent() { group = EventGroup.Ad, customParameters = customParameters, event_type = eventNаme, session_id = Instance._SessionID, event_time = TimeStampHelper.GetCurrentTimestamp() };
+            IngaEvent ingaEvent = new IngaEvent() { group = EventGroup.Ad, customParameters = customParameters, event_type = eventName, session_id = Instance._SessionID, event_time = TimeStampHelper.GetCurrentTimestamp() };
             Instance.logEvent(ingaEvent);
         }
 
-        public static void LogGameEvent(string eventNаme, IDictionary<string, object> customParameters)
+        public static void LogGameEvent(string eventName, IDictionary<string, object> customParameters)
         {
-            IngaEvent ingaEvent = new IngaEvent() { group = EventGroup.Game, customParameters = customParameters, event_type = eventNаme, session_id = Instance._SessionID, event_time = TimeStampHelper.GetCurrentTimestamp() };
+            IngaEvent ingaEvent = new IngaEvent() { group = EventGroup.Game, customParameters = customParameters, event_type = eventName, session_id = Instance._SessionID, event_time = TimeStampHelper.GetCurrentTimestamp() };
             Instance.logEvent(ingaEvent);
         }
         public static Windows.Foundation.IAsyncAction LogGraylog(string eventName, string data)
