@@ -10,13 +10,13 @@ namespace Calvevel.Tests
     public class SdkRulesTests
     {
         [Fact]
-        public void ComsumeRequestIsUnlimitedAtZeroAndCountsDownABudget()
+        public void ConsumeRequestIsUnlimitedAtZeroAndCountsDownABudget()
         {
             var unlimited = new CALVEVEL_BASE_SDK(Advertiser.Unknown, "Any", null, "", "", AdType.Banner) { Max_Requests = 0 };
-            Assert.Equal(new[] { true, true, true }, new[] { unlimited.ComsumeRequest(), unlimited.ComsumeRequest(), unlimited.ComsumeRequest() });
+            Assert.Equal(new[] { true, true, true }, new[] { unlimited.ConsumeRequest(), unlimited.ConsumeRequest(), unlimited.ConsumeRequest() });
 
             var two = new CALVEVEL_BASE_SDK(Advertiser.Unknown, "Any", null, "", "", AdType.Banner) { Max_Requests = 2 };
-            Assert.Equal(new[] { true, true, false }, new[] { two.ComsumeRequest(), two.ComsumeRequest(), two.ComsumeRequest() });
+            Assert.Equal(new[] { true, true, false }, new[] { two.ConsumeRequest(), two.ConsumeRequest(), two.ConsumeRequest() });
             Assert.Equal(0, two.RemainingRequests);
         }
 

@@ -114,7 +114,7 @@ namespace Calvevel.Ad
                 // grid before it is added again.
                 this.removeFromAppGrid();
                 parentGrid.Children.Add(this._PopupRoot);
-                UIHelper.RunPopupShopAnimation(this._PopupRoot);
+                UIHelper.RunPopupShowAnimation(this._PopupRoot);
                 this._PopupAd.ShowAd();
                 this._isDisplayed = true;
                 this.onPopupAdStart(null);
@@ -150,7 +150,7 @@ namespace Calvevel.Ad
                 _IsVideoRewardGranted = false;
                 this.removeFromAppGrid();
                 parentGrid.Children.Add(this._PopupRoot);
-                UIHelper.RunPopupShopAnimation(this._PopupRoot);
+                UIHelper.RunPopupShowAnimation(this._PopupRoot);
                 this._PopupAd.ShowAd();
                 this.onPopupAdStart(null);
                 return true;
@@ -177,7 +177,7 @@ namespace Calvevel.Ad
                     Logger.Log("AdDeals start reInit timer");
                     this._reInitTimer = new DispatcherTimer();
                     this._reInitTimer.Interval = TimeSpan.FromSeconds(30);
-                    this._reInitTimer.Tick += (p1, p2) => {
+                    this._reInitTimer.Tick += (sender, e) => {
                         Logger.Log("AdDeals reInit timer tick");
                         // Clearing the field before re-entering lets a still-missing root start a
                         // fresh timer, and a late tick cannot re-init twice.

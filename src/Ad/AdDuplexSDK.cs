@@ -112,7 +112,7 @@ namespace Calvevel.Ad {
 			Logger.Log ("AdDuplex: Attached ad to parent");
 		}
 
-		void bs (object sender, object e) {
+		void _SemaphoreDeadlineTimer_Tick (object sender, object e) {
 			releaseSemaphore (false);
 		}
 	}

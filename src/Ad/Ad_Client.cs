@@ -75,7 +75,7 @@ namespace Calvevel.Ad
 
         private const int AUTO_RETRY_ON_FAILURE_INIT_SECONDS = 60;
         private const int AUTO_RETRY_ON_SUCCESS_INIT_SECONDS = 3600;
-        private DispatcherTimer _BanerRotationTimer;
+        private DispatcherTimer _BannerRotationTimer;
 
         private OptimizerResponse _OptimizerResponse;
         private Extra _Extra;
@@ -180,7 +180,7 @@ namespace Calvevel.Ad
         /// </summary>
         public Ad_Client(int width, int height, string name, string version)
         {
-            _BanerRotationTimer = new DispatcherTimer();
+            _BannerRotationTimer = new DispatcherTimer();
 
             _Networks = new List<CALVEVEL_BASE_SDK>();
             _Inetworks = new List<CALVEVEL_BASE_SDK>();
@@ -194,7 +194,7 @@ namespace Calvevel.Ad
             Version = version;
             AppName = name;
 
-            _BanerRotationTimer.Tick += _BanerRotationTimer_Tick;
+            _BannerRotationTimer.Tick += _BannerRotationTimer_Tick;
             _SkipAdsButton = new Button();
             _SkipAdsButton.Click += _SkipAdsButton_Click;
 
@@ -252,7 +252,7 @@ namespace Calvevel.Ad
                     var text = await response.Content.ReadAsStringAsync();
                     string message = text;
                     Logger.Log("Navigation to " + ServerUrl + " success\nData=\n" + message);
-                    parseServerRsponse(message);
+                    parseServerResponse(message);
                     // Parsing or processing errors reach the catch below, so a malformed reply
                     // also counts as a failure for that server.
                     await processServerResponse();
@@ -317,7 +317,7 @@ namespace Calvevel.Ad
         /// Networks are sorted with NetworkData.Compare, and that order becomes the banner fallback
         /// order. The exception is rethrown after logging so init treats the server as failed.
         /// </summary>
-        private void parseServerRsponse(string data)
+        private void parseServerResponse(string data)
         {
             try
             {
@@ -354,10 +354,10 @@ namespace Calvevel.Ad
                     fillSDKList(_Networks, resp.networks, AdType.Banner);
                     fillSDKList(_Inetworks, resp.inetworks, AdType.Interstitial);
                     // refresh_rate is read as seconds.
-                    _BanerRotationTimer.Interval = new TimeSpan(0, 0, _Extra.refresh_rate);
+                    _BannerRotationTimer.Interval = new TimeSpan(0, 0, _Extra.refresh_rate);
                     if (IsEU)
                     {
-                        GPDRHelper.UpdateGRPRString();
+                        GPDRHelper.UpdateGDPRString();
                     }
                 }
                 finally
@@ -489,7 +489,7 @@ namespace Calvevel.Ad
                 _TryLaterTimer.Stop();
                 _TryLaterTimer = null;
                 await init();
-                on_BanerRotationTimer_Tick();
+                on_BannerRotationTimer_Tick();
             };
             _TryLaterTimer.Start();
         }
@@ -497,11 +497,11 @@ namespace Calvevel.Ad
         /// <summary>
         /// Rotation is skipped while the window is deactivated unless _IsDisableCheckFocus is set.
         /// </summary>
-        private void _BanerRotationTimer_Tick(object sender, object e)
+        private void _BannerRotationTimer_Tick(object sender, object e)
         {
             if (_IsDisableCheckFocus || _WindowActivationState != CoreWindowActivationState.Deactivated)
             {
-                on_BanerRotationTimer_Tick();
+                on_BannerRotationTimer_Tick();
             }
         }
 
@@ -510,11 +510,11 @@ namespace Calvevel.Ad
         /// current banner is hidden before the connectivity check, so going offline leaves no
         /// banner showing.
         /// </summary>
-        private async void on_BanerRotationTimer_Tick()
+        private async void on_BannerRotationTimer_Tick()
         {
             if (_BusySemaphoreBanners.CurrentCount == 0)
             {
-                Logger.Log("on_BanerRotationTimer_Tick: (Busy) skip!");
+                Logger.Log("on_BannerRotationTimer_Tick: (Busy) skip!");
                 return;
             }
             else if (_CurBanner != null)
@@ -526,12 +526,12 @@ namespace Calvevel.Ad
                 return;
             }
 
-            Logger.Log("_BusySemaphoreBanners::on_BanerRotationTimer_Tick::wait" + _BusySemaphoreBanners.CurrentCount);
+            Logger.Log("_BusySemaphoreBanners::on_BannerRotationTimer_Tick::wait" + _BusySemaphoreBanners.CurrentCount);
             await _BusySemaphoreBanners.WaitAsync();
             Logger.Log("_BusySemaphoreBanners::waited ok" + _BusySemaphoreBanners.CurrentCount);
 
             // Refills the request budgets of any slot that has run out before picking a network.
-            resetRemainingsRequestCountForEmptySlots(_Networks);
+            resetRemainingRequestCountForEmptySlots(_Networks);
 
             // With rotation on, starts after the last shown banner. For example, with 3 networks
             // and the current banner at index 2, the search starts at 0. Otherwise it starts at
@@ -557,7 +557,7 @@ namespace Calvevel.Ad
                 {
                     // A request is consumed even if showing then fails; a network with no requests
                     // left is skipped.
-                    var hasRequests = banner.ComsumeRequest();
+                    var hasRequests = banner.ConsumeRequest();
                     // The banner UI is placed on the canvas before ShowBanner, presumably because
                     // the SDK needs it in the visual tree.
                     _ParentCanvas.Children.Clear();
@@ -613,7 +613,7 @@ namespace Calvevel.Ad
         /// reset. For example, slot 1 with remaining counts 0 and 0 is reset, while slot 2 with
         /// counts 0 and 3 is left unchanged.
         /// </summary>
-        private void resetRemainingsRequestCountForEmptySlots(List<CALVEVEL_BASE_SDK> list)
+        private void resetRemainingRequestCountForEmptySlots(List<CALVEVEL_BASE_SDK> list)
         {
             Dictionary<int, List<CALVEVEL_BASE_SDK>> dict = new Dictionary<int, List<CALVEVEL_BASE_SDK>>();
             foreach (var item in list)
@@ -872,7 +872,7 @@ namespace Calvevel.Ad
                 return false;
             }
 
-            resetRemainingsRequestCountForEmptySlots(_Inetworks);
+            resetRemainingRequestCountForEmptySlots(_Inetworks);
             Logger.Log("_BusySemaphore::showRewardedVideo::wait" + _BusySemaphore.CurrentCount);
             await _BusySemaphore.WaitAsync();
             Logger.Log("_BusySemaphore::waited ok" + _BusySemaphore.CurrentCount);
@@ -886,7 +886,7 @@ namespace Calvevel.Ad
                     try
                     {
                         _InterstitialGrid.Children.Clear();
-                        var hasRequests = banner.ComsumeRequest();
+                        var hasRequests = banner.ConsumeRequest();
                         Logger.Log("Try ShowRewardedVideo from: " + banner.Name
                             + "; hasRequests = " + hasRequests
                             + "; banner.SlotID = " + banner.SlotID);
@@ -933,7 +933,7 @@ namespace Calvevel.Ad
                 return false;
             }
 
-            resetRemainingsRequestCountForEmptySlots(_Inetworks);
+            resetRemainingRequestCountForEmptySlots(_Inetworks);
             Logger.Log("_BusySemaphore::showInterstitial::wait" + _BusySemaphore.CurrentCount);
             await _BusySemaphore.WaitAsync();
             Logger.Log("_BusySemaphore::waited ok" + _BusySemaphore.CurrentCount);
@@ -965,7 +965,7 @@ namespace Calvevel.Ad
                     bool ret = false;
                     try
                     {
-                        var hasRequests = banner.ComsumeRequest();
+                        var hasRequests = banner.ConsumeRequest();
                         _InterstitialGrid.Children.Clear();
                         
                         Logger.Log("Try ShowInterstitial from: " + banner.Name 
@@ -1023,8 +1023,8 @@ namespace Calvevel.Ad
         {
             _ParentCanvas = new Canvas();
             ad_canvas.Children.Add(_ParentCanvas);
-            on_BanerRotationTimer_Tick();
-            _BanerRotationTimer.Start();
+            on_BannerRotationTimer_Tick();
+            _BannerRotationTimer.Start();
         }
 
         /// <summary>
@@ -1032,7 +1032,7 @@ namespace Calvevel.Ad
         /// </summary>
         public void StopBanners()
         {
-            _BanerRotationTimer.Stop();
+            _BannerRotationTimer.Stop();
             if (_ParentCanvas == null) { return; }
 
             if (_ParentCanvas.Parent != null)

@@ -32,7 +32,7 @@ namespace Calvevel.Ad {
 		/// true only while requests remain. With Max_Requests = 2, three calls return true, true,
 		/// false, and RemainingRequests stops at 0.
 		/// </summary>
-		public bool ComsumeRequest () {
+		public bool ConsumeRequest () {
 			bool requestSuccess = RemainingRequests > 0;
 			if (Max_Requests != 0 && RemainingRequests > 0) {
 				RemainingRequests--;

@@ -30,14 +30,14 @@ namespace Calvevel.Ad
 
 		private static string getDeviceID()
 		{
-			return getMacAdress();
+			return getNetworkAdapterId();
 		}
 
 		/// <summary>
 		/// Returns the first adapter that is neither WLAN nor WWAN straight away. Otherwise it
 		/// prefers the Wi-Fi adapter over the mobile one and returns null if it finds neither.
 		/// </summary>
-		private static string getMacAdress()
+		private static string getNetworkAdapterId()
 		{
 			IReadOnlyList<ConnectionProfile> connections = NetworkInformation.GetConnectionProfiles();
 

@@ -28,7 +28,7 @@ namespace Calvevel.Ad
         /// </summary>
         private static bool _IsConsentStringRequested = false;
 
-        public static void UpdateGRPRString()
+        public static void UpdateGDPRString()
         {
             if (_IsConsentStringRequested)
                 return;
@@ -50,7 +50,7 @@ namespace Calvevel.Ad
                         }
                     }
                     catch (Exception ex) {
-                        Logger.LogError("UpdateGRPRString", ex);
+                        Logger.LogError("UpdateGDPRString", ex);
                     }
                     // Clears the captured variable so the view can be collected once the reply has
                     // been handled.

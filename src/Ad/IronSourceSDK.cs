@@ -69,7 +69,7 @@ namespace Calvevel.Ad
             _InterstitialParent.Children.Clear();
             _InterstitialParent.Children.Add(_Popup);
             // The page is told to start the video before the popup becomes visible.
-            _Popup.InvokeScriptAcync("showRV");
+            _Popup.InvokeScriptAsync("showRV");
             _Popup.Show();
             onPopupAdStart(null);
             return true;

@@ -13,7 +13,7 @@ namespace Calvevel.Ad
         /// 70% to full size about its centre with a back-ease overshoot. The callback runs when the
         /// storyboard completes.
         /// </summary>
-        public static void RunPopupShopAnimation(Panel background, FrameworkElement popup = null, Action callback=null)
+        public static void RunPopupShowAnimation(Panel background, FrameworkElement popup = null, Action callback=null)
         {
             var duration = TimeSpan.FromMilliseconds(300);
             var easeFunction = new BackEase { EasingMode = EasingMode.EaseOut };
@@ -68,7 +68,7 @@ namespace Calvevel.Ad
                 sb.Children.Add(da);
             }
 
-            sb.Completed += (p1,p2)=>
+            sb.Completed += (sender, e)=>
             {
                 if (callback!=null)
                     callback();

@@ -203,7 +203,7 @@ namespace Calvevel.Ad
 			}
 
 			CurrentState = State.Dislayed;
-			UIHelper.RunPopupShopAnimation(_Root,
+			UIHelper.RunPopupShowAnimation(_Root,
 				_Border,
 				null);
 		}
@@ -287,7 +287,7 @@ namespace Calvevel.Ad
 		/// <summary>
 		/// Async void, so failures are only logged, never seen by the caller.
 		/// </summary>
-		public async void InvokeScriptAcync(string scriptName, IEnumerable<string> arguments = null)
+		public async void InvokeScriptAsync(string scriptName, IEnumerable<string> arguments = null)
 		{
 			try
 			{
@@ -295,7 +295,7 @@ namespace Calvevel.Ad
 			}
 			catch (Exception e)
 			{
-				Logger.LogError("WebViewPopup: InvokeScriptAcync", e);
+				Logger.LogError("WebViewPopup: InvokeScriptAsync", e);
 			}
 		}
 
@@ -318,7 +318,7 @@ namespace Calvevel.Ad
 			{
 				case "getVendorConsents":
 				case "getConsentData":
-					InvokeScriptAcync("ZIMAD_processQueue", new List<string> { m_AdClient.IsEU.ToString().ToLower(), m_AdClient.GdprConsent });
+					InvokeScriptAsync("ZIMAD_processQueue", new List<string> { m_AdClient.IsEU.ToString().ToLower(), m_AdClient.GdprConsent });
 					return true;
 				// These queries are consumed without a reply.
 				case "ping":
