@@ -398,43 +398,43 @@ namespace Calvevel.Ad
         private CALVEVEL_BASE_SDK getSDK(int id, string p1, string p2, AdType type, int slot_id, int max_request_count)
         {
             CALVEVEL_BASE_SDK sdk = null;
-            switch (id)
+            switch ((Advertiser)id)
             {
-                case 506:
-                case 202:
+                case Advertiser.AdDuplexWin10:
+                case Advertiser.AdDuplex:
                     sdk = new AdDuplexSDK(this, p1, p2, type) {Max_Requests = max_request_count, SlotID = slot_id };
                     break;
-                case 108:
+                case Advertiser.Microsoft:
                     sdk = new Microsoft_SDK(this, p1, p2, type) { Max_Requests = max_request_count, SlotID = slot_id };
                     break;
-                case 516:
+                case Advertiser.MicrosoftRewarded:
                     sdk = new Microsoft_SDK(this, p1, p2, AdType.RedardedVideo) { Max_Requests = max_request_count, SlotID = slot_id };
                     break;
-                case 458:
+                case Advertiser.CALVEVELExt:
                     sdk = new CALVEVEL_SDK(this, p1, p2, type) { Max_Requests = max_request_count, SlotID = slot_id };
                     break;
-                case 486:
+                case Advertiser.AdDeals:
                     sdk = new AdDealsSDK(this, p1, p2, type) { Max_Requests = max_request_count, SlotID = slot_id };
                     break;
-                case 518:
+                case Advertiser.AdDealsRewarded:
                     sdk = new AdDealsSDK(this, p1, p2, AdType.RedardedVideo) { Max_Requests = max_request_count, SlotID = slot_id };
                     break;
-                case 521:
+                case Advertiser.Vungle:
                     sdk = new VungleSDK(this, p1, p2, type) { Max_Requests = max_request_count, SlotID = slot_id };
                     break;
-                case 523:
+                case Advertiser.VungleRewarded:
                     sdk = new VungleSDK(this, p1, p2, AdType.RedardedVideo) { Max_Requests = max_request_count, SlotID = slot_id };
                     break;
-                case 515:
+                case Advertiser.Lifestreet:
                     sdk = new LifestreetSDK(this, p1, p2, type) { Max_Requests = max_request_count, SlotID = slot_id };
                     break;
-                case 517:
+                case Advertiser.LifestreetRewarded:
                     sdk = new LifestreetSDK(this, p1, p2, AdType.RedardedVideo) { Max_Requests = max_request_count, SlotID = slot_id };
                     break;
-                case 10000:
+                case Advertiser.IronSource:
                     sdk = new IronSourceSDK(this, p1, p2, type) { Max_Requests = max_request_count, SlotID = slot_id };
                     break;
-                case 504:
+                case Advertiser.IronSourceRewarded:
                     sdk = new IronSourceSDK(this, p1, p2, AdType.RedardedVideo) { Max_Requests = max_request_count, SlotID = slot_id };
                     break;
             }
