@@ -249,8 +249,7 @@ namespace Calvevel.Ad
                     // Always catch network exceptions for async methods
                     var response = await httpClient.SendAsync(httpRequestMessage);
                     response.EnsureSuccessStatusCode();
-                    var text = await response.Content.ReadAsStringAsync();
-                    string message = text;
+                    string message = await response.Content.ReadAsStringAsync();
                     Logger.Log("Navigation to " + ServerUrl + " success\nData=\n" + message);
                     parseServerResponse(message);
                     // Parsing or processing errors reach the catch below, so a malformed reply
@@ -594,14 +593,12 @@ namespace Calvevel.Ad
 
                         Logger.Log("Get 'No ads' from: " + banner.Name);
                         _ParentCanvas.Children.Clear();
-                        abParameters = null;
                     }
                 }
                 catch (Exception ex)
                 {
                     Logger.LogError("ShowBanner " + banner.Name, ex);
                 }
-                banner = null;
             }
             Logger.Log("_BusySemaphoreBanners::release" + _BusySemaphoreBanners.CurrentCount);
             // Released only when held, to avoid exceeding the maximum count of 1.
@@ -907,7 +904,6 @@ namespace Calvevel.Ad
                         return true;
                     }
                     _InterstitialGrid?.Children.Clear();
-                    banner = null;
                 }
             }
             Logger.Log("_BusySemaphore::release" + _BusySemaphore.CurrentCount);
@@ -991,7 +987,6 @@ namespace Calvevel.Ad
                     }
                     Logger.Log("No Interstitial from: " + banner.Name);
                     _InterstitialGrid?.Children.Clear();
-                    banner = null;
                 }
             }
             Logger.Log("_BusySemaphore::release" + _BusySemaphore.CurrentCount);

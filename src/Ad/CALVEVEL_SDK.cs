@@ -362,8 +362,7 @@ namespace Calvevel.Ad
 
         public override async Task<bool> ShowInterstitial(Grid parentGrid)
         {
-            var res = await IsInterstitialReady();
-            if (!res)
+            if (!await IsInterstitialReady())
                 return false;
 
             _InterstitialParent = parentGrid;

@@ -64,7 +64,6 @@ namespace Calvevel.Ad
             createBanner();
 
             //2. wait
-            bool result = false;
             // The semaphore starts at 0 with a maximum of 1, so WaitAsync blocks until
             // AdRefreshed, ErrorOccurred or the 15-second deadline timer calls releaseSemaphore.
             _WaitSemaphore = new SemaphoreSlim(0, 1);
@@ -72,8 +71,7 @@ namespace Calvevel.Ad
             await _WaitSemaphore.WaitAsync();
             // _HasAd is null while a load is pending, so only an explicit true from AdRefreshed
             // counts as success; a timeout or an error leaves it false.
-            result = _HasAd != null && (bool)_HasAd;
-            return result;
+            return _HasAd != null && (bool)_HasAd;
         }
 
         private void releaseSemaphore(bool hasAd)

@@ -162,7 +162,7 @@ namespace Calvevel.Ad
 				Uri uri = new Uri(string.Format("{0}{1}gdprApplies={2}&gdprApplies_bool={3}&gdpr_consent={4}",
 					url,
 					(url.Contains('?') ? "&" : "?"),
-					((int)Convert.ToInt16(client.IsEU)),
+					Convert.ToInt16(client.IsEU),
 					client.IsEU.ToString().ToLower(),
 					client.GdprConsent));
 				Logger.Log("WebViewPopup: LoadUrl invoked: url = " + uri);

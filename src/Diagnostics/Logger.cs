@@ -232,8 +232,7 @@ namespace Calvevel.Diagnostics
                     // ReplaceExisting rewrites the whole encrypted file with the current list, so
                     // removed events disappear from disk too.
                     StorageFile file = await ApplicationData.Current.LocalFolder.CreateFileAsync(analyticsFileName, CreationCollisionOption.ReplaceExisting);
-                    String tmp = Crypt.Encrypt(JsonConvert.SerializeObject(_UnsentIngaEvents), @"erptkz");
-                    await FileIO.WriteTextAsync(file, tmp);
+                    await FileIO.WriteTextAsync(file, Crypt.Encrypt(JsonConvert.SerializeObject(_UnsentIngaEvents), @"erptkz"));
                 }
                 catch (Exception ex)
                 {
@@ -306,7 +305,7 @@ namespace Calvevel.Diagnostics
                 {
                     Content = new StringContent(s, Encoding.UTF8, "application/json")
                 };
-                var response = await new HttpClient().SendAsync(request);
+                await new HttpClient().SendAsync(request);
             }
             catch (Exception ex)
             {
@@ -413,7 +412,6 @@ namespace Calvevel.Diagnostics
                 if (_RetryTimer == null)
                 {
                     bool hasSentEvents = false;
-                    bool groupA_Success = false;
                     if (_UnsentIngaEvents.Count > 0)
                     {
                         IngaMessage messageGame = new IngaMessage();
@@ -431,12 +429,9 @@ namespace Calvevel.Diagnostics
                                     break;
                             }
                         }
-                        bool tmpSuccessA = await this.sendIngaMessage(messageGame, "game_events");
-                        groupA_Success = tmpSuccessA;
+                        bool gameEventsSent = await this.sendIngaMessage(messageGame, "game_events");
 
-                        bool tmpSuccessB = await this.sendIngaMessage(messageAd, "ad_module");
-
-                        bool success = tmpSuccessB;
+                        bool adEventsSent = await this.sendIngaMessage(messageAd, "ad_module");
 
                         // Walks backwards by index so removing an event doesn't shift the
                         // positions still to be visited. ElementAt on a linked list is linear, so
@@ -446,7 +441,7 @@ namespace Calvevel.Diagnostics
                         for (int i = _UnsentIngaEvents.Count - 1; i >= 0; i--)
                         {
                             var ev = _UnsentIngaEvents.ElementAt(i);
-                            if (((ev.group == EventGroup.Ad) && success) || ((ev.group == EventGroup.Game) && groupA_Success))
+                            if (((ev.group == EventGroup.Ad) && adEventsSent) || ((ev.group == EventGroup.Game) && gameEventsSent))
                             {
                                 hasSentEvents = true;
                                 _UnsentIngaEvents.Remove(ev);

@@ -16,9 +16,7 @@ namespace Calvevel.Diagnostics
 				IBuffer buff = CryptographicBuffer.ConvertStringToBinary(str, BinaryStringEncoding.Utf8);
 
 				var hashedData = alg.HashData(buff);
-				var hashedString = CryptographicBuffer.EncodeToHexString(hashedData);
-
-				stringMd5 = hashedString;
+				stringMd5 = CryptographicBuffer.EncodeToHexString(hashedData);
 
 			}
 			catch (Exception)
